@@ -1,0 +1,24 @@
+using LandeTro;
+using System;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace LandeTro
+{
+    public partial class PalmSecureServer
+    {
+        public async Task<PalmSecure.IdentifyResult> IdentityInternal()
+        {
+            // The scanner returns an index into the template list, which is mapped back to a staff
+            // ID only on success.
+            var result = await mPalmSecure.Identify(mVeinList.GetBIRList());
+            if (result.IsSuccess && result.IndexOfBirArray.HasValue)
+            {
+                result.StaffId = mVeinList.GetStaffId(result.IndexOfBirArray.Value);
+            }
+            return result;
+        }
+    }
+}
