@@ -77,8 +77,14 @@ namespace LandeTro
             mWritePipe.Write(responseBuffer, 0, responseBuffer.Length);
             mWritePipe.Flush();
             // Waiting for drain keeps the server from reading the next request until the client
-            // has consumed this reply.
-            mWritePipe.WaitForPipeDrain();
+            // has consumed this reply, where the platform supports it (Mono on Linux does not).
+            try
+            {
+                mWritePipe.WaitForPipeDrain();
+            }
+            catch (PlatformNotSupportedException)
+            {
+            }
         }
     }
 }
