@@ -119,7 +119,7 @@ namespace LandeTro
 
                     ErrorCheck(this.mPalmSecureIf.DNET_BioAPI_Enroll(
                         this.mModuleHandle,
-                        global::PalmSecure.util.PalmSecureConstant.DNET_BioAPI_PURPOSE_VERIFY,
+                        global::PalmSecure.util.PalmSecureConstant.DNET_BioAPI_PURPOSE_ENROLL_FOR_IDENTIFICATION_ONLY,
                         null,
                         ref handle,
                         null,

@@ -87,9 +87,14 @@ namespace PalmSecure
             return PalmSecureConstant.DNET_BioAPI_OK;
         }
 
+        /// <summary>Captures the hand as a new template; a purpose that is not an enroll purpose is refused.</summary>
         public uint DNET_BioAPI_Enroll(uint moduleHandle, byte purpose, object storedTemplate,
             ref int newTemplate, object payload, int timeout, ref int auditData)
         {
+            if (purpose != PalmSecureConstant.DNET_BioAPI_PURPOSE_ENROLL_FOR_IDENTIFICATION_ONLY)
+            {
+                return Fail(2, 2, 0x02000005);
+            }
             var palm = Capture();
             if (palm == null)
             {

@@ -7,7 +7,7 @@ namespace PalmSecure.util
     {
         public const uint DNET_BioAPI_OK = 0;
         public const uint DNET_BioAPI_FALSE = 0;
-        public const byte DNET_BioAPI_PURPOSE_VERIFY = 1;
+        public const byte DNET_BioAPI_PURPOSE_ENROLL_FOR_IDENTIFICATION_ONLY = 5;
         public const byte DNET_BioAPI_ARRAY_TYPE = 2;
 
         public const uint DNET_BioAPI_SAMPLE_AVAILABLE = 0x0001;
