@@ -121,14 +121,15 @@ namespace LandeTro
             {
                 throw new InvalidOperationException();
             }
-            // Initialize may run only once; a second call throws before touching the scanner or
-            // template list.
-            mPalmSecure = new PalmSecure(AppPalmSecureCallback);
-            mPalmSecure.Initialize();
+            // Initialize may succeed only once; a call after a success throws before touching the
+            // scanner or template list, while a failed one leaves mPalmSecure null for a retry.
+            var palmSecure = new PalmSecure(AppPalmSecureCallback);
+            palmSecure.Initialize();
 
             mVeinList = new VeinList(loginCompanyCode, preSharedKey);
             mVeinList.SetSaveDirectory(veinPath);
             mVeinList.LoadAllData();
+            mPalmSecure = palmSecure;
         }
 
         /// <summary>

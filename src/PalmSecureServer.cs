@@ -37,7 +37,8 @@ namespace LandeTro
             bool isSuccess = true;
             string message = "";
             // Initialize throws InvalidOperationException if the scanner object already exists, so
-            // a second initialize request gets a fatal_error reply rather than this success reply.
+            // an initialize request after a successful one gets a fatal_error reply rather than
+            // this success reply.
             this.Initialize(loginCompanyCode, preSharedKey, veinPath);
 
             // Success is always true here because any failure in Initialize propagates as an

@@ -97,6 +97,8 @@ namespace LandeTro.Tests
             Assert.Equal(false, reply["success"]);
             Assert.Equal(true, reply["fatal_error"]);
             Assert.StartsWith("エラーが発生しました(エラーコード: ", (string)reply["message"]);
+            // A failed initialize can be retried, and the retry meets the same check.
+            Assert.Equal(reply["message"], client.Send((int)RequestType.kInitializeRequest, InitializeBody(mVeins))["message"]);
         }
 
         [Fact]
