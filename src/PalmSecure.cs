@@ -236,27 +236,32 @@ namespace LandeTro
                     identifyArray.Type = global::PalmSecure.util.PalmSecureConstant.DNET_BioAPI_ARRAY_TYPE;
                     identifyArray.BIRArray = arrayByPopulation;
 
-                    ErrorCheck(this.mPalmSecureIf.DNET_BioAPI_Identify(this.mModuleHandle,
-                                                            ref MaxFARRequested,
-                                                            ref FARequested,
-                                                            ref MaxFMRRequested,
-                                                            identifyArray,
-                                                            ref IsCaching,   
-                                                            (UInt32)Candidates.Length,    
-                                                            ref NumberOfResults,              
-                                                            Candidates,                       
-                                                            0,
-                                                            ref AuthComponentID));
+                    try
+                    {
+                        ErrorCheck(this.mPalmSecureIf.DNET_BioAPI_Identify(this.mModuleHandle,
+                                                                ref MaxFARRequested,
+                                                                ref FARequested,
+                                                                ref MaxFMRRequested,
+                                                                identifyArray,
+                                                                ref IsCaching,   
+                                                                (UInt32)Candidates.Length,    
+                                                                ref NumberOfResults,              
+                                                                Candidates,                       
+                                                                0,
+                                                                ref AuthComponentID));
+                    }
+                    finally
+                    {
+                        // Run even when Identify throws, so score notifications are off again
+                        // after an error or cancel.
+                        UInt32 ScoreNotificationKey_ = global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS;
+                        UInt32 ScoreNotificationValue_ = global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS_OFF;
 
-                    // Not reached when Identify throws, so after an error or cancel score
-                    // notifications remain on.
-                    UInt32 ScoreNotificationKey_ = global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS;
-                    UInt32 ScoreNotificationValue_ = global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS_OFF;
-
-                    ErrorCheck(this.mPalmSecureIf.DNET_PvAPI_SetProfile(this.mModuleHandle,
-                                            ScoreNotificationKey_,
-                                            ScoreNotificationValue_,
-                                            0, 0));
+                        ErrorCheck(this.mPalmSecureIf.DNET_PvAPI_SetProfile(this.mModuleHandle,
+                                                ScoreNotificationKey_,
+                                                ScoreNotificationValue_,
+                                                0, 0));
+                    }
 
                     // NumberOfResults zero means no enrolled palm matched, which is still a
                     // successful run.
