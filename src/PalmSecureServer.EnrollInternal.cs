@@ -1,9 +1,4 @@
-using LandeTro;
-using System;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace LandeTro
 {

@@ -1,5 +1,3 @@
-using LandeTro;
-using MessagePack;
 using System;
 using System.IO.Pipes;
 using System.Threading.Tasks;
