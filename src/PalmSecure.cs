@@ -195,7 +195,7 @@ namespace LandeTro
                 mPalmSecureIf.DNET_PvAPI_GetErrorInfo(err);
                 // This helper returns without throwing when ErrorLevel is 0, so a failed call with
                 // no error level set passes silently.
-                PalmSecureDetailedException.ThrowParmSecureDetailedException(err);
+                PalmSecureDetailedException.ThrowPalmSecureDetailedException(err);
             }
         }
 

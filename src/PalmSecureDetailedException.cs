@@ -8,7 +8,7 @@ namespace LandeTro
     class PalmSecureDetailedException : Exception
     {
         private global::PalmSecure.DNET_PvAPI_ErrorInfo mErrorInfo;
-        public static void ThrowParmSecureDetailedException(global::PalmSecure.DNET_PvAPI_ErrorInfo err)
+        public static void ThrowPalmSecureDetailedException(global::PalmSecure.DNET_PvAPI_ErrorInfo err)
         {
             var message = "";
 

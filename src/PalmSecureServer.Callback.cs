@@ -11,7 +11,7 @@ namespace LandeTro
             {
                 return;
             }
-            lock (mMutext)
+            lock (mMutex)
             {
                 mPalmSecureCallbackMessage = (string)obj;
             }

@@ -6,7 +6,7 @@ namespace LandeTro
 {
     public partial class PalmSecureServer
     {
-        /* MessagePack Request Prosessing */
+        /* MessagePack Request Processing */
         private byte[] ProcessInitializeRequest(ServerContext context, dynamic request)
         {
             // Every field is read from the request body without a presence check, so a request
@@ -133,7 +133,7 @@ namespace LandeTro
             var message = "";
             // The callback writes this field from the scanner thread, so it is read under the same
             // lock.
-            lock (mMutext)
+            lock (mMutex)
             {
                 if (!string.IsNullOrEmpty(mPalmSecureCallbackMessage))
                 {
@@ -239,7 +239,7 @@ namespace LandeTro
             // A save-failure message takes priority over the latest scanner message.
             if (string.IsNullOrEmpty(message))
             {
-                lock (mMutext)
+                lock (mMutex)
                 {
                     if (!string.IsNullOrEmpty(mPalmSecureCallbackMessage))
                     {

@@ -13,7 +13,7 @@ namespace LandeTro
         private VeinList mVeinList = null;
         private PalmSecure mPalmSecure = null;
         private string mPalmSecureCallbackMessage;
-        private object mMutext = new object();
+        private object mMutex = new object();
         private object mFlagMutex = new object();
         private Form mDummyForm;
 
@@ -67,7 +67,7 @@ namespace LandeTro
 
         public void Start()
         {
-            lock (mMutext)
+            lock (mMutex)
             {
                 // Repeated Start calls are ignored once the loop exists.
                 if (mLoop != null)

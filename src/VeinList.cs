@@ -160,12 +160,12 @@ namespace LandeTro
 
             cipher.Init(true, parameters);
 
-            var enctypted = new byte[cipher.GetOutputSize(data.Length)];
-            var len = cipher.ProcessBytes(data, 0, data.Length, enctypted, 0);
-            cipher.DoFinal(enctypted, len);
+            var encrypted = new byte[cipher.GetOutputSize(data.Length)];
+            var len = cipher.ProcessBytes(data, 0, data.Length, encrypted, 0);
+            cipher.DoFinal(encrypted, len);
             var encData = new EncData()
             {
-                Data = enctypted,
+                Data = encrypted,
                 Iv = iv
             };
             var result = MessagePackSerializer.Serialize(encData);

@@ -8,7 +8,7 @@ namespace LandeTro.Tests
         private static PalmSecureDetailedException Thrown(uint level, uint code, uint detail)
         {
             var err = new DNET_PvAPI_ErrorInfo() { ErrorLevel = level, ErrorCode = code, ErrorDetail = detail };
-            return Record.Exception(() => PalmSecureDetailedException.ThrowParmSecureDetailedException(err))
+            return Record.Exception(() => PalmSecureDetailedException.ThrowPalmSecureDetailedException(err))
                 as PalmSecureDetailedException;
         }
 
