@@ -43,11 +43,11 @@ namespace LandeTro
         /* サーバループ */
         public static void Run(string[] args)
         {
-            // Handles are passed in swapped order to the constructor, whose first handle parameter
-            // becomes the read pipe.
-            var wHandle = args[1];
-            var rHandle = args[0];
-            var svr = new PalmSecureServer(null, wHandle, rHandle);
+            // The client passes the pipe this server writes to first and the one it reads from
+            // second.
+            var readHandle = args[1];
+            var writeHandle = args[0];
+            var svr = new PalmSecureServer(null, readHandle, writeHandle);
             svr.Start();
             svr.WaitForServerLoop();
             svr.DisposeHandle();
