@@ -67,7 +67,7 @@ namespace LandeTro
                 return;
             }
             
-            mLoginCompanyCode = (string)loginCompanyCode.Clone();
+            mLoginCompanyCode = loginCompanyCode;
         }
 
         public void SetSaveDirectory(string saveDirectory)
@@ -129,11 +129,10 @@ namespace LandeTro
         /// </summary>
         private string createFileName(int staffId)
         {
-            var saltedAad = (byte[])mAad.Clone();
             // BitConverter uses machine byte order, so names depend on it.
             var id = BitConverter.GetBytes(staffId);
-            var fileName = saltedAad.Concat(mFileBase).Concat(id).ToArray();
-            var hashedByteAsArray = mShaProvider.ComputeHash(fileName);
+            var nameSource = mAad.Concat(mFileBase).Concat(id).ToArray();
+            var hashedByteAsArray = mShaProvider.ComputeHash(nameSource);
             var groupId = new Guid(hashedByteAsArray.Take(16).ToArray());
             return groupId.ToString() + ".vei";
         }
@@ -148,12 +147,11 @@ namespace LandeTro
         private byte[] EncryptData(byte[] data, byte[] key, byte[] aad)
         {
             var cipher = new GcmBlockCipher(new AesEngine());
-            var keyCopy = key;
             // A fresh random 96-bit nonce is generated for every write and stored beside the
             // ciphertext.
             var iv = new byte[12];
             mRng.GetBytes(iv);
-            var typedKey = new KeyParameter(keyCopy);
+            var typedKey = new KeyParameter(key);
             // The company code is bound as associated data, so a file decrypts only under the same
             // company code.
             var parameters = new AeadParameters(typedKey, 128, iv, aad);
@@ -175,20 +173,19 @@ namespace LandeTro
         private VeinData DecryptVeinData(byte[] data, byte[] key, byte[] aad)
         {
 
-            var msgpack = MessagePackSerializer.Deserialize<EncData>(data);
+            var encData = MessagePackSerializer.Deserialize<EncData>(data);
 
 
-            var keyCopy = key;
-            var iv = msgpack.Iv;
+            var iv = encData.Iv;
 
             var cipher = new GcmBlockCipher(new AesEngine());
-            var typedKey = new KeyParameter(keyCopy);
+            var typedKey = new KeyParameter(key);
             var parameters = new AeadParameters(typedKey, 128, iv, aad);
 
             cipher.Init(false, parameters);
 
-            var dataRestored = new byte[cipher.GetOutputSize(msgpack.Data.Length)];
-            var len = cipher.ProcessBytes(msgpack.Data, 0, msgpack.Data.Length, dataRestored, 0);
+            var dataRestored = new byte[cipher.GetOutputSize(encData.Data.Length)];
+            var len = cipher.ProcessBytes(encData.Data, 0, encData.Data.Length, dataRestored, 0);
             // DoFinal checks the GCM tag and throws on a wrong key, company code or altered data.
             cipher.DoFinal(dataRestored, len);
            
