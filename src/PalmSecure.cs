@@ -254,12 +254,9 @@ namespace LandeTro
                     {
                         // Run even when Identify throws, so score notifications are off again
                         // after an error or cancel.
-                        UInt32 ScoreNotificationKey_ = global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS;
-                        UInt32 ScoreNotificationValue_ = global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS_OFF;
-
                         ErrorCheck(this.mPalmSecureIf.DNET_PvAPI_SetProfile(this.mModuleHandle,
-                                                ScoreNotificationKey_,
-                                                ScoreNotificationValue_,
+                                                ScoreNotificationKey,
+                                                global::PalmSecure.util.PalmSecureConstant.DNET_PvAPI_PROFILE_SCORE_NOTIFICATIONS_OFF,
                                                 0, 0));
                     }
 

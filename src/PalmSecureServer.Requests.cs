@@ -144,7 +144,7 @@ namespace LandeTro
             /* 返却 */
             var requestType = Convert.ToInt32(request["request_type"]);
             var res = new Dictionary<object, object>();
-            res.Add("response_type", (int)requestType);
+            res.Add("response_type", requestType);
             res.Add("body",
                 new Dictionary<object, object>()
                 {
