@@ -235,7 +235,7 @@ namespace LandeTro
                 }
             }
 
-            var message2 = "";
+            var replyMessage = "";
             // A save-failure message takes priority over the latest scanner message.
             if (string.IsNullOrEmpty(message))
             {
@@ -243,13 +243,13 @@ namespace LandeTro
                 {
                     if (!string.IsNullOrEmpty(mPalmSecureCallbackMessage))
                     {
-                        message2 = mPalmSecureCallbackMessage;
+                        replyMessage = mPalmSecureCallbackMessage;
                     }
                 }
             }
             else
             {
-                message2 = message;
+                replyMessage = message;
             }
 
 
@@ -259,7 +259,7 @@ namespace LandeTro
             res.Add("response_type", requestType);
             res.Add("body",
                 new Dictionary<object, object>() {
-                    { "message", message2 },
+                    { "message", replyMessage },
                     { "enroll_status", (int)mode }
                 });
             var responseBuffer = MessagePack.MessagePackSerializer.Serialize(res);
